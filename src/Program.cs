@@ -105,6 +105,15 @@ class Program
             serverOptions.Limits.MaxRequestBodySize = 512 * 1024;
             serverOptions.Limits.Http2.MaxStreamsPerConnection = 20;
 
+            // Outside Windows there are no named pipes: a Unix domain socket in the temp folder.
+            if (!OperatingSystem.IsWindows())
+            {
+                var socketPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "GallerelVPN.Service");
+                File.Delete(socketPath);
+                serverOptions.ListenUnixSocket(socketPath, listenOptions => listenOptions.Protocols = HttpProtocols.Http2);
+                return;
+            }
+
             // Named pipe (no TLS).
             serverOptions.ListenNamedPipe("//Local/GallerelVPN/Service", listenOptions =>
             {
@@ -119,6 +128,7 @@ class Program
         });
 
         // Named pipe transport WITHOUT TLS
+        if (OperatingSystem.IsWindows())
         builder.WebHost.UseNamedPipes(opts =>
         {
             // SECURITY CHECK: Apply restrictive Windows ACLs

@@ -167,7 +167,8 @@ namespace QuariZo.src.Utils
                 }
             }
             // The fallback resolver always comes last, after any configured servers.
-            if (!resolvers.Contains("203.0.113.2")) resolvers.Add("203.0.113.2");
+            var fallbackResolver = Environment.GetEnvironmentVariable("GALLEREL_FALLBACK_DNS") ?? "203.0.113.2";
+            if (!resolvers.Contains(fallbackResolver)) resolvers.Add(fallbackResolver);
 
             foreach (var resolver in resolvers)
             {
