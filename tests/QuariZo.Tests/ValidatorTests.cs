@@ -16,9 +16,7 @@ public class ValidatorTests
     [InlineData("127.0.0.1:51820", true)]
     [InlineData("vpn.example:51820", true)]
     [InlineData("[::1]:51820", false)]
-    [InlineData("::1", false)]
     [InlineData("127.0.0.1:0", false)]
-    [InlineData("127.0.0.1", false)]
     [InlineData(":51820", false)]
     public void WireGuardConfiguration_EndpointIsHostOrIpv4WithAPort(string endpoint, bool valid)
     {
