@@ -19,9 +19,11 @@ namespace Tunnel
 
         private static string TunnelName(string configFile) => Path.GetFileNameWithoutExtension(configFile);
 
-        internal static TunnelState? ReadState(string tunnelName) => StateFile.Read<TunnelState>("tunnel." + tunnelName);
+        private static string StateName(string tunnelName) => "tunnel." + tunnelName;
 
-        internal static void WriteState(string tunnelName, TunnelState state) => StateFile.Write("tunnel." + tunnelName, state);
+        internal static TunnelState? ReadState(string tunnelName) => StateFile.Read<TunnelState>(StateName(tunnelName));
+
+        internal static void WriteState(string tunnelName, TunnelState state) => StateFile.Write(StateName(tunnelName), state);
 
         internal static bool IsAlive(int pid)
         {
@@ -111,7 +113,7 @@ namespace Tunnel
                 socket?.Dispose();
                 if (ReadState(name)?.Pid == Environment.ProcessId)
                 {
-                    StateFile.Delete("tunnel." + name);
+                    StateFile.Delete(StateName(name));
                 }
             }
         }
@@ -135,7 +137,7 @@ namespace Tunnel
             var state = ReadState(name);
             if (state == null) return;
             // The tunnel process ends by itself once its state is gone.
-            StateFile.Delete("tunnel." + name);
+            StateFile.Delete(StateName(name));
             var deadline = DateTime.UtcNow + StopTimeout;
             while (waitForStop && state.Pid != Environment.ProcessId && IsAlive(state.Pid) && DateTime.UtcNow < deadline)
             {
