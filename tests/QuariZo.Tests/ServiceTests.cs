@@ -87,9 +87,11 @@ public class ServiceTests : IClassFixture<ServiceFixture>
         var missing = Assert.Throws<RpcException>(() => client.GetConfiguration(empty));
         Assert.Equal(StatusCode.NotFound, missing.StatusCode);
 
-        Connect("127.0.0.1:51820");
+        var set = Connect("127.0.0.1:51820");
         var configuration = client.GetConfiguration(empty);
 
+        Assert.Equal(set.Keypair.PublicKey, configuration.PublicKey);
+        Assert.DoesNotContain(set.Keypair.PrivateKey, configuration.ToString());
         Assert.False(configuration.AllowLAN);
         Assert.Equal(new[] { "10.0.0.1" }, configuration.DNS);
         Assert.Equal(51820, configuration.EndpointPort);
@@ -137,8 +139,7 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     {
         Connect();
 
-        client.RemoveConfiguration(empty);
-
+        Assert.True(client.RemoveConfiguration(empty).Value);
         Assert.False(File.Exists(ConfigFile));
         Assert.False(TunnelRuns(ConfigFile));
         Assert.False(client.GetConnectionStatus(empty).Value);

@@ -618,7 +618,7 @@ namespace QuariZo.src
             {
                 // Each step is attempted independently so a failing tunnel removal still deletes
                 // the config and settings files.
-                await Task.Run(() =>
+                var removed = await Task.Run(() =>
                 {
                     try
                     {
@@ -641,9 +641,7 @@ namespace QuariZo.src
                     return true;
                 });
                 connected = false;
-                // Always returns false, whatever the individual steps did; callers cannot use the
-                // result to detect success.
-                return false;
+                return removed;
             }
             finally
             {

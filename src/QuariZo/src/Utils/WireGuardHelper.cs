@@ -21,7 +21,7 @@ namespace QuariZo.src.Utils
         {
             var protoConfig = new GetWireGuardConfigurationResponse
             {
-                PublicKey = builder.PrivateKey,
+                PublicKey = builder.PublicKey,
                 AllowLAN = false,
             };
 
