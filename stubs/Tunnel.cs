@@ -74,23 +74,34 @@ namespace Tunnel
         /// <summary>
         /// The tunnel service: publishes the adapter of the file's configuration and blocks until
         /// the tunnel is removed or replaced; the adapter's listen port is taken on as it changes.
+        /// Returns at once when the configuration can't be read or its endpoint resolved.
         /// </summary>
         public static void Run(string configFile)
         {
             var name = TunnelName(configFile);
-            var config = WireGuardConfigProcessor.ProcessConfig(configFile);
-            TunnelState? state = new TunnelState
+            TunnelState? state;
+            try
             {
-                Pid = Environment.ProcessId,
-                Luid = (ulong)Random.Shared.NextInt64(1, long.MaxValue),
-                PrivateKey = config.PrivateKey,
-                ListenPort = config.ListenPort ?? 0,
-                PublicKey = config.PublicKey,
-                PresharedKey = config.PresharedKey,
-                PersistentKeepalive = config.PersistentKeepalive ?? 0,
-                Endpoint = ResolveEndpoint(config.Endpoint),
-                AllowedIPs = config.AllowedIPS?.Where(ip => ip.Length > 0).ToArray() ?? Array.Empty<string>(),
-            };
+                var config = WireGuardConfigProcessor.ProcessConfig(configFile);
+                state = new TunnelState
+                {
+                    Pid = Environment.ProcessId,
+                    Luid = (ulong)Random.Shared.NextInt64(1, long.MaxValue),
+                    PrivateKey = config.PrivateKey,
+                    ListenPort = config.ListenPort ?? 0,
+                    PublicKey = config.PublicKey,
+                    PresharedKey = config.PresharedKey,
+                    PersistentKeepalive = config.PersistentKeepalive ?? 0,
+                    Endpoint = ResolveEndpoint(config.Endpoint),
+                    AllowedIPs = config.AllowedIPS?.Where(ip => ip.Length > 0).ToArray() ?? Array.Empty<string>(),
+                };
+            }
+            catch
+            {
+                // The configuration can't be read or its endpoint resolved: the tunnel never
+                // comes up, and Run returns as it does when a tunnel stops.
+                return;
+            }
             Socket? socket = null;
             try
             {

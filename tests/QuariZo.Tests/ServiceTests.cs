@@ -171,6 +171,16 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     }
 
     [Fact]
+    public void ToggleConnection_WithoutAConfigurationAnswersFalseAtOnce()
+    {
+        var took = System.Diagnostics.Stopwatch.StartNew();
+
+        Assert.False(client.ToggleConnection(new BoolValue { Value = true }).Value);
+        Assert.True(took.Elapsed < TimeSpan.FromSeconds(10), $"took {took.Elapsed}");
+        Assert.False(client.GetConnectionStatus(empty).Value);
+    }
+
+    [Fact]
     public void ToggleKillSwitch_IsWhatGetKillSwitchStatusReports_AndItsPlanIsLogged()
     {
         var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GallerelVPN", "service.log");
