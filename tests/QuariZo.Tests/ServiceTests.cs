@@ -116,6 +116,20 @@ public class ServiceTests : IClassFixture<ServiceFixture>
     }
 
     [Fact]
+    public void UpdateConfigPrivateKey_ReportsATunnelThatFailsToRestartAsDisconnected()
+    {
+        Connect();
+        // An endpoint that the tunnel can't resolve when it restarts.
+        File.WriteAllText(ConfigFile, File.ReadAllText(ConfigFile).Replace(":51820", ":abc"));
+
+        var result = client.UpdateConfigPrivateKey(new UpdateConfigPrivateKeyRequest { PrivateKey = NewKey(), Ipv4 = "10.64.0.3/32", Ipv6 = "fd00::3/128" });
+
+        Assert.False(result.Success);
+        Assert.StartsWith("Failed to start tunnel", result.Message);
+        Assert.False(client.GetConnectionStatus(empty).Value);
+    }
+
+    [Fact]
     public void SetOptionalConfiguration_RestartsTheRunningTunnelWithTheNewSettings()
     {
         Connect();

@@ -647,6 +647,9 @@ namespace QuariZo.src
             {
                 _inTransition = false;
                 _tunnelMutation.Release();
+                // Raised after the lock is released; the watcher's own stop event fell inside the
+                // transition and was dropped.
+                try { ConnectionChanged?.Invoke(false); } catch { }
             }
         }
 
@@ -684,23 +687,34 @@ namespace QuariZo.src
                         // `_inTransition` stops the service watcher from flipping it while the old
                         // service goes down.
                         connected = true;
+                        Exception? restartError = null;
                         try
                         {
                             await Task.Run(() => Tunnel.Service.Add(configFilePath, true));
                             connected = true;
+                        }
+                        catch (Exception ex)
+                        {
+                            restartError = ex;
+                            connected = false;
                         }
                         finally
                         {
                             _inTransition = false;
                             _tunnelMutation.Release();
                         }
+                        if (restartError != null)
+                        {
+                            try { ConnectionChanged?.Invoke(false); } catch { }
+                            return new Tuple<bool, string>(false, "Failed to start tunnel: " + restartError.Message);
+                        }
                     }
                     return new Tuple<bool, string>(true, "Success");
                 }
                 catch
                 {
-                    // Any failure, including a tunnel restart error, is reported with this same
-                    // parse message.
+                    // Any other failure, such as an unreadable file, is reported with this parse
+                    // message.
                     return new Tuple<bool, string>(false, "Failed to parse the data provided");
                 }
             }
