@@ -11,9 +11,9 @@ namespace QuariZo.Validators;
 public class OptionalConfigurationInnerValidator : AbstractValidator<OptionalConfiguration>
 {
     /// <summary>
-    /// Each range rule runs only when its field is above zero, so zero (the proto default) means
-    /// "not set" and passes. A negative value also skips the rule and passes. The DNS rule has no
-    /// guard, so an empty list passes.
+    /// Each range rule runs only when its field is not zero, so zero (the proto default) means
+    /// "not set" and passes, and a negative value fails. The DNS rule has no guard, so an empty
+    /// list passes.
     /// </summary>
     public OptionalConfigurationInnerValidator()
     {
@@ -21,25 +21,25 @@ public class OptionalConfigurationInnerValidator : AbstractValidator<OptionalCon
         RuleFor(x => x.ListenPort)
             .InclusiveBetween(1, 65535)
             .WithMessage("ListenPort must be between 1 and 65535")
-            .When(x => x.ListenPort > 0);
+            .When(x => x.ListenPort != 0);
         
         // PersistentKeepalive validation (if specified, must be 0-300 seconds)
         RuleFor(x => x.PersistentKeepalive)
             .InclusiveBetween(0, 300)
             .WithMessage("PersistentKeepalive must be between 0 and 300 seconds")
-            .When(x => x.PersistentKeepalive > 0);
+            .When(x => x.PersistentKeepalive != 0);
         
         // MTU validation (if specified, must be within reasonable range)
         RuleFor(x => x.MTU)
             .InclusiveBetween(576, 9000)
             .WithMessage("MTU must be between 576 and 9000")
-            .When(x => x.MTU > 0);
+            .When(x => x.MTU != 0);
         
         // EndpointPort validation (if specified, must be valid port range)
         RuleFor(x => x.EndpointPort)
             .InclusiveBetween(1, 65535)
             .WithMessage("EndpointPort must be between 1 and 65535")
-            .When(x => x.EndpointPort > 0);
+            .When(x => x.EndpointPort != 0);
         
         // DNS validation (if specified, each entry must be valid IP address)
         RuleForEach(x => x.DNS)
