@@ -6,8 +6,8 @@ using System.Runtime.Versioning;
 namespace QuariZo.src.Utils
 {
     /// <summary>
-    /// Builds the ACL for the service's pipe: read/write and the right to open new instances for
-    /// interactive users and for administrators, and full control for LocalSystem.
+    /// Builds the ACL for the service's pipe: read/write for interactive users, read/write and the
+    /// right to open new instances for administrators, and full control for LocalSystem.
     /// </summary>
     [SupportedOSPlatform("windows")]
     public static class PipeSettings
@@ -24,7 +24,7 @@ namespace QuariZo.src.Utils
                 // callers to approved executables is left to the signature gate.
                 var interactiveAccessRule = new PipeAccessRule(
                     new SecurityIdentifier(WellKnownSidType.InteractiveSid, null),
-                    PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance,
+                    PipeAccessRights.ReadWrite,
                     AccessControlType.Allow);
                 // A failure in any one rule is swallowed, so the returned ACL may lack that entry;
                 // these rules only allow and never deny.
