@@ -266,6 +266,8 @@ namespace QuariZo.src.Utils
                     }
                     finally
                     {
+                        // Frees the path's unmanaged copy before the buffer that points to it.
+                        Marshal.DestroyStructure<WINTRUST_FILE_INFO>(pFileInfo);
                         Marshal.FreeHGlobal(pFileInfo);
                     }
                 }
